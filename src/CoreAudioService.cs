@@ -32,6 +32,29 @@ public sealed class CoreAudioService : IAudioService, IDisposable
     public event EventHandler<DeviceVolumeChanged>? VolumeChanged;
     public event EventHandler<DeviceMuteChanged>? MuteChanged;
 
+    public CoreAudioService()
+    {
+        _controller = new CoreAudioController();
+        _resources = new AudioResourceOwner();
+        try
+        {
+            _resources.TryOwn(_controller, _controller.Dispose);
+            CoreAudioCompatibility.DisableUnusedPolling();
+            _endpointNotifications = CoreAudioCompatibility.QueueEndpointNotifications(_controller);
+            _deviceSubscription = _controller.AudioDeviceChanged.Subscribe(
+                new ActionObserver<DeviceChangedArgs>(HandleDeviceChanged, OnObservationError));
+            // The volume and mute subscriptions are built by the first device read.
+            _subscriptionsDirty = 1;
+        }
+        catch
+        {
+            // What was built so far is released; the controller goes with the resource owner.
+            _endpointNotifications?.Dispose();
+            _resources.Dispose();
+            throw;
+        }
+    }
+
     public IReadOnlyList<AudioDeviceSnapshot> GetPlaybackDevices()
     {
         RefreshSubscriptionsIfNeeded();

@@ -12,3 +12,9 @@ public sealed class AudioDevicesChangedEventArgs : EventArgs
 
     public bool RequiresReenumeration { get; }
 }
+
+public sealed record DeviceVolumeChanged(Guid DeviceId, double Volume);
+
+public sealed record DeviceMuteChanged(Guid DeviceId, bool IsMuted);
+
+public sealed record AvailableUpdate(Version Version, Uri PageUrl, Uri DownloadUrl);
