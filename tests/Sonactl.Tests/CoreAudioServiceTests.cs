@@ -128,6 +128,7 @@ public sealed class CoreAudioServiceTests
         Assert.Equal(0, AudioEndpointTable.OpenHandles(speakers));
         Assert.Equal(0, events);
         Assert.Throws<ObjectDisposedException>(() => service.GetPlaybackDevices());
+        Assert.Throws<ObjectDisposedException>(service.RefreshDevices);
     }
 
     [Fact]
