@@ -49,7 +49,7 @@ public static class AudioEndpointTable
             Endpoints[id].State = state;
         }
 
-        Notify(client => client.OnDeviceStateChanged(id, state));
+        Notify(client => client.OnDeviceStateChanged(id));
     }
 
     /// <summary>
@@ -58,7 +58,6 @@ public static class AudioEndpointTable
     /// </summary>
     public static bool SetDefault(Guid id)
     {
-        DeviceType type;
         lock (Gate)
         {
             if (!Endpoints.TryGetValue(id, out var endpoint) || endpoint.State != DeviceState.Active)
@@ -66,11 +65,10 @@ public static class AudioEndpointTable
                 return false;
             }
 
-            type = endpoint.Type;
-            Defaults[type] = id;
+            Defaults[endpoint.Type] = id;
         }
 
-        Notify(client => client.OnDefaultDeviceChanged(type, id));
+        Notify(client => client.OnDefaultDeviceChanged(id));
         return true;
     }
 

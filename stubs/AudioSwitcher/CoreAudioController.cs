@@ -80,10 +80,10 @@ public sealed class CoreAudioController : IDisposable, ISystemAudioEventClient
         }
     }
 
-    void ISystemAudioEventClient.OnDeviceStateChanged(Guid deviceId, DeviceState state) =>
-        Raise(deviceId, device => new DeviceStateChangedArgs(device, state));
+    void ISystemAudioEventClient.OnDeviceStateChanged(Guid deviceId) =>
+        Raise(deviceId, device => new DeviceStateChangedArgs(device));
 
-    void ISystemAudioEventClient.OnDefaultDeviceChanged(DeviceType type, Guid deviceId) =>
+    void ISystemAudioEventClient.OnDefaultDeviceChanged(Guid deviceId) =>
         Raise(deviceId, device => new DefaultDeviceChangedArgs(device));
 
     private void Raise(Guid deviceId, Func<CoreAudioDevice, DeviceChangedArgs> change)
@@ -131,9 +131,9 @@ internal interface ISystemAudioEventClient
 
     void OnDeviceRemoved(Guid deviceId);
 
-    void OnDeviceStateChanged(Guid deviceId, DeviceState state);
+    void OnDeviceStateChanged(Guid deviceId);
 
-    void OnDefaultDeviceChanged(DeviceType type, Guid deviceId);
+    void OnDefaultDeviceChanged(Guid deviceId);
 }
 
 /// <summary>
@@ -148,11 +148,9 @@ internal sealed class SystemEventNotificationClient(ISystemAudioEventClient clie
 
     public void OnDeviceRemoved(Guid deviceId) => Deliver(client => client.OnDeviceRemoved(deviceId));
 
-    public void OnDeviceStateChanged(Guid deviceId, DeviceState state) =>
-        Deliver(client => client.OnDeviceStateChanged(deviceId, state));
+    public void OnDeviceStateChanged(Guid deviceId) => Deliver(client => client.OnDeviceStateChanged(deviceId));
 
-    public void OnDefaultDeviceChanged(DeviceType type, Guid deviceId) =>
-        Deliver(client => client.OnDefaultDeviceChanged(type, deviceId));
+    public void OnDefaultDeviceChanged(Guid deviceId) => Deliver(client => client.OnDefaultDeviceChanged(deviceId));
 
     private void Deliver(Action<ISystemAudioEventClient> notify)
     {

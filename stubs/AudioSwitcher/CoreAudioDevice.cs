@@ -23,8 +23,6 @@ public sealed class CoreAudioDevice : Device
 
     public string FullName => _endpoint.FullName;
 
-    public DeviceType DeviceType => _endpoint.Type;
-
     public DeviceState State => _endpoint.State;
 
     public double Volume

@@ -34,7 +34,7 @@ public sealed record DeviceAddedArgs(Device Device) : DeviceChangedArgs(Device);
 
 public sealed record DeviceRemovedArgs(Device Device) : DeviceChangedArgs(Device);
 
-public sealed record DeviceStateChangedArgs(Device Device, DeviceState State) : DeviceChangedArgs(Device);
+public sealed record DeviceStateChangedArgs(Device Device) : DeviceChangedArgs(Device);
 
 /// <summary>
 /// The default of the device's type moved to this device; the set of devices is unchanged.
