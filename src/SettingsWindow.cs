@@ -217,6 +217,7 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
 
         PreviewKeyDown -= CaptureShortcut;
         _isCapturingShortcut = false;
+        _hotKeyManager.EndCapture();
     }
 
     private void SetHotKeyLabel(string label)
