@@ -7,7 +7,7 @@ public sealed class AudioResourceOwner : IDisposable
     /// Reference equality means two equal-comparing wrappers still count as separate resources.
     /// </summary>
     private readonly HashSet<object> _identities = new(
-        ReferenceEqualityComparer.Instance as IEqualityComparer<object>);
+        ReferenceEqualityComparer.Instance);
     private readonly List<Action> _releases = [];
     private bool _disposed;
 
